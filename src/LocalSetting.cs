@@ -19,6 +19,8 @@ public class LocalSetting
     public float PlayBackVR = 1f;
     [XmlElement("說明框的位置")]
     public Vector3 InfoBoxPos = new Vector3(-2400, 0, 0);
+    [XmlElement("媒體伺服器位址")]
+    public string MediaServer = "http://203.0.113.10:55670";
   
 
     #region Loading and Saving

@@ -99,7 +99,7 @@ public class MediaManager : MonoBehaviour
         player.Events.AddListener(OnMediaPlayerEvent);
         File a = new File();
         a.type = 2;
-        a.path = "http://203.0.113.10:55670/system/vr_materials/videos/000/000/249/original/1.mp4";
+        a.path = LocalSetting.Default.MediaServer + "/system/vr_materials/videos/000/000/249/original/1.mp4";
         StartCoroutine(LoadVideo(a));
     }
     
