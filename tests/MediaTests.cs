@@ -6,12 +6,17 @@ public class MediaTests
 {
     static MediaManager.File Video(int type, string path) { return new MediaManager.File { type = type, path = path, title = "Turntable", body = "720 frames" }; }
 
-    static void Load(MediaManager media, MediaManager.File file)
+    // Waits for the running LoadVideo (the first one from Start too) to finish.
+    public static void Finish(MediaManager media)
     {
-        if (file != null)
-            media.StartCoroutine(media.LoadVideo(file));
         Host.Run(10, () => media.loading.alpha == 0);
         Host.Run(1.1f);
+    }
+
+    static void Load(MediaManager media, MediaManager.File file)
+    {
+        media.StartCoroutine(media.LoadVideo(file));
+        Finish(media);
     }
 
     [Fact]
@@ -33,12 +38,11 @@ public class MediaTests
     public void LoadVideoDownloadsReusesAndRefusesFiles()
     {
         MediaManager media = Host.Scene();
-        Host.Run(10, () => media.player.Info.GetDurationMs() > 0);
-        Host.Run(1.1f);
+        Finish(media);
         Directory.Delete("VideoCache", true);
         media.StartCoroutine(media.LoadVideo(Video(0, Host.Video)));
         Assert.Equal("Turntable downloading...", media.loadingText.text);
-        Load(media, null);
+        Finish(media);
         Assert.Equal(0, media.loading.alpha);
         Assert.Equal("720 frames", media.body.text);
         Assert.Equal(28800, media.player.Info.GetDurationMs());
@@ -87,10 +91,9 @@ public class ControlTests
     {
         MediaManager media = Host.Scene();
         RenderHeads.Media.AVProVideo.MediaPlayer player = media.player;
-        Host.Run(10, () => player.Info.GetDurationMs() > 0);
-        Host.Run(1.1f);
+        MediaTests.Finish(media);
         media.StartCoroutine(media.LoadVideo(new MediaManager.File { type = 0, path = Host.Video }));
-        Host.Run(1.1f);
+        MediaTests.Finish(media);
         media.PauseVideo();
         Assert.True(player.Control.IsPlaying() && media.playBtn.texture == media.texture_pause && !media.nextBtn.activeSelf);
         media.PauseVideo();
