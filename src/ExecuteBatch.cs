@@ -63,7 +63,8 @@ public class ExecuteBatch : MonoBehaviour
             start.RedirectStandardInput = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
-            process = Process.Start(start);
+            try { process = Process.Start(start); }
+            catch (System.Exception e) { process = null; if (OnErrorOutput != null) OnErrorOutput(e.Message); }
             if (process == null)
             {
                 UnityEngine.Debug.LogError("Process null.");
@@ -90,6 +91,8 @@ public class ExecuteBatch : MonoBehaviour
                 string s = line; // store the param during thread
                 if (OnStandardOutput != null) OnStandardOutput(s);
             }
+            process.WaitForExit();
+            if (process.ExitCode != 0 && OnErrorOutput != null) OnErrorOutput("Exit code " + process.ExitCode);
             isFinished = true;
         });
 

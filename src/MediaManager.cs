@@ -336,7 +336,6 @@ public class MediaManager : MonoBehaviour
     public void CameraRot (Vector3 rot) {
         camRot += rot;
         cam.transform.rotation = Quaternion.Euler(camRot);
-        cam.transform.Rotate(rot);
     }
 
     public void SetCameraFov (float fov) {

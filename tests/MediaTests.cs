@@ -61,11 +61,18 @@ public class MediaTests
 
         Load(media, Video(1, Host.Server + "/missing.mp4"));
         Assert.Equal(0, media.player.Info.GetDurationMs());
+        Assert.Contains("影片下載失敗", Host.Since(mark));
         mark = Host.Mark;
         Load(media, Video(1, Host.Server + "/missing.mp4"));
         Assert.Contains("Requesting!", Host.Since(mark));
         Load(media, Video(1, Host.Server + "/notes.txt"));
         Assert.Contains(".TXT格式不正確", Host.Since(mark));
+
+        string wget = Application.streamingAssetsPath + "/wget.exe";
+        File.Move(wget, wget + ".off");
+        try { Load(media, Video(0, Host.Server + "/other.mp4")); }
+        finally { File.Move(wget + ".off", wget); }
+        Assert.True(media.loading.alpha == 0 && !ExecuteBatch.instance.isSuccess);
     }
 
     [Fact]
@@ -145,7 +152,7 @@ public class ControlTests
         Assert.True(media.picture.gameObject.activeSelf && !media.video.activeSelf && media.cam.fieldOfView == 60);
         Assert.Equal(8, media.picture.material.mainTexture.width);
         media.CtrlInput(MediaManager.Direction.Right);
-        Assert.True(media.cam.transform.rotation.y > 0);
+        Assert.Equal(Quaternion.Euler(Vector3.up * LocalSetting.Default.CameraAngle).y, media.cam.transform.rotation.y, 3);
         for (int i = 0; i < 20; i++)
             media.SetCameraFov(1);
         Assert.Equal(51, media.cam.fieldOfView);
