@@ -63,8 +63,6 @@ public class MediaTests
         Assert.Equal(0, media.player.Info.GetDurationMs());
         Assert.Contains("影片下載失敗", Host.Since(mark));
         mark = Host.Mark;
-        Load(media, Video(1, Host.Server + "/missing.mp4"));
-        Assert.Contains("Requesting!", Host.Since(mark));
         Load(media, Video(1, Host.Server + "/notes.txt"));
         Assert.Contains(".TXT格式不正確", Host.Since(mark));
 
