@@ -36,9 +36,9 @@ public class ExecuteBatch : MonoBehaviour
     {
         string exe = Application.streamingAssetsPath + "/wget.exe";
 
-        string commnet = string.Format("-q -O \"{0}\" \"{1}\"", temp, (path ?? "").Replace("\"", "%22"));
+        string arguments = string.Format("-q -O \"{0}\" \"{1}\"", temp, (path ?? "").Replace("\"", "%22"));
         isSuccess = true;
-        yield return StartCoroutine(Execute(exe, commnet, (s) => {
+        yield return StartCoroutine(Execute(exe, arguments, (s) => {
             if (isOpenDebug && s.Trim() != "")
             {
                 UnityEngine.Debug.Log(s);

@@ -95,7 +95,7 @@ public class WindowManagerObject : MonoBehaviour
         Position.width = LocalSetting.Default.WindowRectangle.Width;
         Position.height = LocalSetting.Default.WindowRectangle.Height;
 
-        StartCoroutine(DelayMoveWindw());
+        StartCoroutine(DelayMoveWindow());
 
         SetCameraAspect();
     }
@@ -133,7 +133,7 @@ public class WindowManagerObject : MonoBehaviour
         }
     }
 
-    private IEnumerator DelayMoveWindw()
+    private IEnumerator DelayMoveWindow()
     {
         yield return new WaitForSeconds(DelayTimeToMoveWindow);
 
@@ -231,7 +231,7 @@ public class WindowManagerObject : MonoBehaviour
     void AutoHideTaskBar(bool visible)
     {
         if (visible)
-            WindowsAPI.SetTaskbarState(WindowsAPI.AppBarStates.AlwaysVisable);
+            WindowsAPI.SetTaskbarState(WindowsAPI.AppBarStates.AlwaysVisible);
         else
             WindowsAPI.SetTaskbarState(WindowsAPI.AppBarStates.AutoHide);
     }
@@ -252,7 +252,7 @@ public class WindowManagerObject : MonoBehaviour
         WindowsAPI.ToggleCursorVisible();
     }
 
-    void DeletePlayPrefs()
+    void DeletePlayerPrefs()
     {
         PlayerPrefs.DeleteAll();
     }
@@ -327,7 +327,7 @@ public class WindowManagerObject : MonoBehaviour
         logInfo.AppendFormat("{0} Displays\r\n", displays.Count);
         for (int i = 0; i < displays.Count; i++)
         {
-            logInfo.AppendFormat("Display[{0}] {1} {2}", i, displays[i].DevieName, displays[i].Flags);
+            logInfo.AppendFormat("Display[{0}] {1} {2}", i, displays[i].DeviceName, displays[i].Flags);
             logInfo.AppendFormat(" ({0}, {1}) {2} x {3}\r\n", displays[i].MonitorArea.left, displays[i].MonitorArea.top, displays[i].ScreenWidth, displays[i].ScreenHeight);
         }
 

@@ -75,7 +75,7 @@ public class WindowTests
         Host.Run(0.05f);
         Assert.Equal(-32000, Window().left);
         Assert.True(Cursor.visible);
-        Assert.Equal((long)AppBarStates.AlwaysVisable, TaskbarState());
+        Assert.Equal((long)AppBarStates.AlwaysVisible, TaskbarState());
         Scene.Type(media, "OnApplicationFocus true");
         Assert.Equal((long)AppBarStates.AutoHide, TaskbarState());
 
@@ -83,7 +83,7 @@ public class WindowTests
         Input.ReleaseKey(KeyCode.Escape);
         Assert.False(Host.Run(1));
         Assert.True(Cursor.visible);
-        Assert.Equal((long)AppBarStates.AlwaysVisable, TaskbarState());
+        Assert.Equal((long)AppBarStates.AlwaysVisible, TaskbarState());
     }
 
     [Fact]

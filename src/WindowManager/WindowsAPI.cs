@@ -15,7 +15,7 @@ namespace WindowManager
         public enum AppBarStates
         {
             AutoHide = 0x01,
-            AlwaysVisable = 0x02
+            AlwaysVisible = 0x02
         }
 
         [StructLayout(LayoutKind.Sequential)]
@@ -54,7 +54,7 @@ namespace WindowManager
 
         public class DisplayInfo
         {
-            public string DevieName;
+            public string DeviceName;
             public uint Flags;
             public RECT MonitorArea;
             public int ScreenWidth, ScreenHeight;
@@ -157,7 +157,7 @@ namespace WindowManager
                 {
                     displays.Add(new DisplayInfo
                     {
-                        DevieName = info.szDevice,
+                        DeviceName = info.szDevice,
                         Flags = info.dwFlags,
                         MonitorArea = info.rcMonitor,
                         ScreenWidth = info.rcMonitor.right - info.rcMonitor.left,
