@@ -85,7 +85,7 @@ public class MediaManager : MonoBehaviour
 
     public FileType fileType;
 
-    float deltaValue;
+    float progress;
     public Camera cam;
 
     public Image infoBox;
@@ -97,10 +97,10 @@ public class MediaManager : MonoBehaviour
     void Start () {
         infoBox.transform.localPosition = LocalSetting.Default.InfoBoxPos;
         player.Events.AddListener(OnMediaPlayerEvent);
-        File a = new File();
-        a.type = 2;
-        a.path = LocalSetting.Default.MediaServer + "/system/vr_materials/videos/000/000/249/original/1.mp4";
-        StartCoroutine(LoadVideo(a));
+        File firstVideo = new File();
+        firstVideo.type = 2;
+        firstVideo.path = LocalSetting.Default.MediaServer + "/system/vr_materials/videos/000/000/249/original/1.mp4";
+        StartCoroutine(LoadVideo(firstVideo));
     }
     
     void Update () {
@@ -113,18 +113,18 @@ public class MediaManager : MonoBehaviour
                 case Side.X:
                     if (ms > 361 * msPerFrame)
                         player.Rewind(false);
-                    slider.value = deltaValue = Mathf.InverseLerp(0, 360 * msPerFrame, ms);
+                    slider.value = progress = Mathf.InverseLerp(0, 360 * msPerFrame, ms);
                     break;
                 case Side.Y:
                     if (ms >= videoLength)
                         SetFrame(361);
-                    slider.value = deltaValue = Mathf.InverseLerp(361 * msPerFrame, videoLength, ms);
+                    slider.value = progress = Mathf.InverseLerp(361 * msPerFrame, videoLength, ms);
                     break;
             }
             yield return 0;
         }
     }
-    IEnumerator DebugW() {
+    IEnumerator WaitAndCheckVideoState() {
         yield return new WaitForSeconds (1f);
         videoLength = player.Info.GetDurationMs();
         msPerFrame = videoLength / FrameCount;
@@ -139,9 +139,9 @@ public class MediaManager : MonoBehaviour
         video.SetActive(true);
         picture.gameObject.SetActive(false);
 
-        string path = System.IO.Path.GetExtension(fo.path);
-        path = path.ToUpper();
-        if (path == ".MOV" || path == ".AVI" || path == ".MP4")
+        string extension = System.IO.Path.GetExtension(fo.path);
+        extension = extension.ToUpper();
+        if (extension == ".MOV" || extension == ".AVI" || extension == ".MP4")
         {
             System.IO.DirectoryInfo cache = new System.IO.DirectoryInfo("VideoCache");
             if (!cache.Exists)
@@ -149,7 +149,7 @@ public class MediaManager : MonoBehaviour
                 cache.Create();
             }
             string filename = cache.FullName + "/" + MakeValidFileName(fo.path);
-            string tempFile = cache.FullName + "/Temp" + path;
+            string tempFile = cache.FullName + "/Temp" + extension;
             bool fileExist = System.IO.File.Exists(filename);
 
             bool openFileResult = false;
@@ -206,7 +206,7 @@ public class MediaManager : MonoBehaviour
         }
         else
         {
-            print(path + "格式不正確");
+            print(extension + "格式不正確");
         }
         SetText(fo.title, fo.body);
         yield return new WaitForSeconds(1);
@@ -244,9 +244,9 @@ public class MediaManager : MonoBehaviour
         video.SetActive(false);
         picture.gameObject.SetActive(true);
 
-        string path = System.IO.Path.GetExtension(fo.path);
-        path = path.ToUpper();
-        if (path == ".JPG" || path == ".PNG" || path == ".BMP") {
+        string extension = System.IO.Path.GetExtension(fo.path);
+        extension = extension.ToUpper();
+        if (extension == ".JPG" || extension == ".PNG" || extension == ".BMP") {
             PanoLoader.RequestImage(fo.path, picture);
         } else {
             print("格式不正確");
@@ -258,7 +258,7 @@ public class MediaManager : MonoBehaviour
     }
 
     public void SetVideoProgress () {
-        if (slider.value == deltaValue) return;
+        if (slider.value == progress) return;
         float ms = 0;
         switch (side) {
             case Side.X:
@@ -305,13 +305,13 @@ public class MediaManager : MonoBehaviour
                     if (ms < 360 * msPerFrame)
                         pass = true;
                     if (ms >= videoLength) player.Rewind (false);
-                    slider.value = deltaValue = Mathf.InverseLerp(0, 360 * msPerFrame, ms);
+                    slider.value = progress = Mathf.InverseLerp(0, 360 * msPerFrame, ms);
                     break;
 
                 case Side.Y :
                     if (ms > 361 * msPerFrame)
                         pass = true;
-                    slider.value = deltaValue = Mathf.InverseLerp(361 * msPerFrame, videoLength, ms);
+                    slider.value = progress = Mathf.InverseLerp(361 * msPerFrame, videoLength, ms);
                     break;
             }
             yield return 0;

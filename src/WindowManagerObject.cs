@@ -32,7 +32,7 @@ public class WindowManagerObject : MonoBehaviour
 
     private WindowsMessageWatcher wmw = new WindowsMessageWatcher();
 
-    float StartChecking = 0f;
+    float checkingStartTime = 0f;
     #region Delegates
 
     public delegate void OnWindowMovedEventHandler();
@@ -290,7 +290,7 @@ public class WindowManagerObject : MonoBehaviour
     void CheckWindowPos()
     {
         WindowsAPI.CheckWindowPos();
-        if (Time.time - StartChecking > 15)
+        if (Time.time - checkingStartTime > 15)
         {
             StopCheckingWindowPos();
         }
@@ -300,7 +300,7 @@ public class WindowManagerObject : MonoBehaviour
     {
         if (!IsInvoking("CheckWindowPos"))
         {
-            StartChecking = Time.time;
+            checkingStartTime = Time.time;
             InvokeRepeating("CheckWindowPos", 1, 0.5f);
         }
     }
