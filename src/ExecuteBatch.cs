@@ -79,8 +79,7 @@ public class ExecuteBatch : MonoBehaviour
                 string readLine;
                 while ((readLine = errorReader.ReadLine()) != null)
                 {
-                    string s = readLine;
-                    if (OnErrorOutput != null) OnErrorOutput(s);
+                    if (OnErrorOutput != null) OnErrorOutput(readLine);
                 }
             });
 
@@ -88,8 +87,7 @@ public class ExecuteBatch : MonoBehaviour
 
             while ((line = reader.ReadLine()) != null)
             {
-                string s = line; // store the param during thread
-                if (OnStandardOutput != null) OnStandardOutput(s);
+                if (OnStandardOutput != null) OnStandardOutput(line);
             }
             process.WaitForExit();
             if (process.ExitCode != 0 && OnErrorOutput != null) OnErrorOutput("Exit code " + process.ExitCode);

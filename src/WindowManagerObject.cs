@@ -239,7 +239,6 @@ public class WindowManagerObject : MonoBehaviour
     void ShowCursor(bool visible)
     {
         Cursor.visible = visible;
-        Cursor.visible = visible;
     }
 
     void MinimizeUnityMainWindow()
