@@ -111,14 +111,14 @@ public class MediaManager : MonoBehaviour
             float ms = player.Control.GetCurrentTimeMs();
             switch (side) {
                 case Side.X:
-                    if (ms > 361 * msPerFrame)
+                    if (ms > (int)Side.Y * msPerFrame)
                         player.Rewind(false);
                     slider.value = progress = Mathf.InverseLerp(0, 360 * msPerFrame, ms);
                     break;
                 case Side.Y:
                     if (ms >= videoLength)
-                        SetFrame(361);
-                    slider.value = progress = Mathf.InverseLerp(361 * msPerFrame, videoLength, ms);
+                        SetFrame((int)Side.Y);
+                    slider.value = progress = Mathf.InverseLerp((int)Side.Y * msPerFrame, videoLength, ms);
                     break;
             }
             yield return 0;
@@ -265,7 +265,7 @@ public class MediaManager : MonoBehaviour
                 ms = Mathf.Lerp(0, 360 * msPerFrame, slider.value);
                 break;
             case Side.Y:
-                ms = Mathf.Lerp(361 * msPerFrame, videoLength, slider.value);
+                ms = Mathf.Lerp((int)Side.Y * msPerFrame, videoLength, slider.value);
                 break;
         }
         ms = (int)(ms / msPerFrame);
@@ -309,9 +309,9 @@ public class MediaManager : MonoBehaviour
                     break;
 
                 case Side.Y :
-                    if (ms > 361 * msPerFrame)
+                    if (ms > (int)Side.Y * msPerFrame)
                         pass = true;
-                    slider.value = progress = Mathf.InverseLerp(361 * msPerFrame, videoLength, ms);
+                    slider.value = progress = Mathf.InverseLerp((int)Side.Y * msPerFrame, videoLength, ms);
                     break;
             }
             yield return 0;
@@ -430,13 +430,13 @@ public class MediaManager : MonoBehaviour
         ms += msPerFrame;
         switch (side) {
             case Side.X :
-                if (ms > 361 * msPerFrame)
+                if (ms > (int)Side.Y * msPerFrame)
                     ms = 0;
                 break;
 
             case Side.Y :
                 if (ms > videoLength)
-                    ms = 361 * msPerFrame;
+                    ms = (int)Side.Y * msPerFrame;
                 break;
         }
         player.Control.Seek(ms);
@@ -452,8 +452,8 @@ public class MediaManager : MonoBehaviour
                 break;
 
             case Side.Y :
-                if (ms < 361 * msPerFrame)
-                    ms = videoLength - (1 * 40);
+                if (ms < (int)Side.Y * msPerFrame)
+                    ms = videoLength - 40;
                 break;
         }
         player.Control.Seek(ms);
