@@ -63,8 +63,15 @@ public class ExecuteBatch : MonoBehaviour
             start.RedirectStandardInput = false;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
-            try { process = Process.Start(start); }
-            catch (System.Exception e) { process = null; if (OnErrorOutput != null) OnErrorOutput(e.Message); }
+            try
+            {
+                process = Process.Start(start);
+            }
+            catch (System.Exception e)
+            {
+                process = null;
+                if (OnErrorOutput != null) OnErrorOutput(e.Message);
+            }
             if (process == null)
             {
                 UnityEngine.Debug.LogError("Process null.");
